@@ -132,18 +132,15 @@ namespace RegTest
             //HKEY_LOCAL_MACHINE\SOFTWARE\Classes\CLSID\{Результат}\LocalServer32 = строка
 
             string keyCLSID = string.Empty;
-            // Either zero subkeys or more than one makes the lookup return an empty path, so
-            // File.Exists reports false with no message; only exactly one CLSID subkey is
-            // followed.
-            string[] subkeys = GetHKCRRegistryKeySubkeys(@"Scansrv.Application\CLSID");
-            if (subkeys != null && subkeys.Length == 1)
+            // The CLSID is the default value of the ProgID's CLSID key; an empty one makes the
+            // lookup return an empty path, so File.Exists reports false with no message.
+            keyCLSID = GetRegistryKeyValue(Registry.ClassesRoot, @"Scansrv.Application\CLSID", string.Empty);
+            if (keyCLSID != string.Empty)
             {
-                keyCLSID = subkeys[0];
-
                 Console.WriteLine("Raktas rastas: " + keyCLSID);
                 System.Console.ReadKey();
 
-                // The subkey name read from HKCR already carries its braces, unlike the old
+                // The CLSID read from HKCR already carries its braces, unlike the old
                 // lookup, so it is concatenated as is.
                 return GetHKLMRegistryKeyValue(@"SOFTWARE\Classes\CLSID\" + keyCLSID + @"\LocalServer32", string.Empty);
             }
@@ -160,7 +157,7 @@ namespace RegTest
             {
                 rp.Assert();
                 // OpenSubKey returns null when the ProgID key is absent, so the next line throws
-                // NullReferenceException, which propagates to ToolInstalled and is printed there.
+                // NullReferenceException, which propagates to the caller.
                 baseKey = Registry.ClassesRoot.OpenSubKey(path);
                 returnValue = baseKey.GetSubKeyNames();
             }

@@ -68,17 +68,17 @@ namespace RegTest.Tests
             Assert.Contains("Klaida:", output);
             Assert.DoesNotContain("Raktas rastas", output);
 
-            // A CLSID subkey with no LocalServer32 under HKLM: the key is found, then the read fails.
+            // A CLSID with no LocalServer32 under HKLM: the CLSID is found, then the read fails.
             string registry = NewRegistry();
-            Directory.CreateDirectory(Path.Combine(registry, "ClassesRoot/scansrv.application/clsid/{0c1d}"));
+            string clsid = Register(registry);
+            Directory.Delete(Path.Combine(registry, "LocalMachine"), true);
             output = Run("2", registry, out _);
-            Assert.Contains("Raktas rastas: {0c1d}", output);
+            Assert.Contains("Raktas rastas: " + clsid, output);
             Assert.Contains("Klaida:", output.Substring(output.IndexOf("Raktas rastas")));
 
-            // Two CLSID subkeys: none is followed and nothing is reported.
+            // A CLSID key with no default value, only a subkey: nothing is followed or reported.
             registry = NewRegistry();
-            Register(registry);
-            Register(registry);
+            Directory.CreateDirectory(Path.Combine(registry, "ClassesRoot/scansrv.application/clsid/{0c1d}"));
             output = Run("2", registry, out _);
             Assert.DoesNotContain("Raktas rastas", output);
             Assert.DoesNotContain("Klaida", output);
