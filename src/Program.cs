@@ -71,7 +71,7 @@ namespace RegTest
         {
             try
             {
-                return System.IO.File.Exists(GetScanningToolPath2());
+                return System.IO.File.Exists(GetScanningToolPathOld());
             }
             catch (Exception ex)
             {
@@ -81,17 +81,17 @@ namespace RegTest
             return false;
         }
         
-        private static string GetScanningToolPath2()
+        private static string GetScanningToolPathOld()
         {
             // The true argument makes GetTypeFromProgID throw when the ProgID is not registered,
             // so the error reaches ToolInstalledOld's catch instead of producing a null type.
-            var progId = System.Type.GetTypeFromProgID(@"Scansrv.Application", true).GUID.ToString();
+            var clsid = System.Type.GetTypeFromProgID(@"Scansrv.Application", true).GUID.ToString();
             // Guid.ToString() gives the bare "D" form without braces, so they are added here to
             // match the registry key name.
-            return GetHKLMRegistryKeyValue2(@"SOFTWARE\Classes\CLSID\{"+ progId +"}\\LocalServer32", string.Empty);
+            return GetHKLMRegistryKeyValueOld(@"SOFTWARE\Classes\CLSID\{"+ clsid +"}\\LocalServer32", string.Empty);
         }
 
-        private static string GetHKLMRegistryKeyValue2(string path, string name)
+        private static string GetHKLMRegistryKeyValueOld(string path, string name)
         {
             string returnValue = "";
             RegistryKey baseKey = null;
@@ -103,7 +103,7 @@ namespace RegTest
                 // RevertAssert in finally runs even when the lookup throws.
                 rp.Assert();
                 baseKey = Registry.LocalMachine;
-                returnValue = GetRegistryKeyValue2(baseKey, path, name);
+                returnValue = GetRegistryKeyValueOld(baseKey, path, name);
                 Console.WriteLine("Raktas rastas: " + returnValue);
                 System.Console.ReadKey();
 
@@ -227,7 +227,7 @@ namespace RegTest
             return returnValue;
         }
 
-        private static string GetRegistryKeyValue2(RegistryKey baseKey, string path, string name)
+        private static string GetRegistryKeyValueOld(RegistryKey baseKey, string path, string name)
         {
             string returnValue = string.Empty;
             RegistryKey key = null;
