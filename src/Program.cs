@@ -57,7 +57,7 @@ namespace RegTest
             }
             catch(Exception ex)
             {
-                Console.WriteLine("Klaida: " + ex.Message.ToString());
+                Console.WriteLine("Klaida: " + ex.Message);
                 Console.ReadKey();
             }
             return false;
@@ -75,7 +75,7 @@ namespace RegTest
             }
             catch (Exception ex)
             {
-                Console.WriteLine("Klaida: " + ex.Message.ToString());
+                Console.WriteLine("Klaida: " + ex.Message);
                 Console.ReadKey();
             }
             return false;
@@ -110,7 +110,7 @@ namespace RegTest
             }
             catch (Exception ex)
             {
-                Console.WriteLine("Klaida: " + ex.Message.ToString());
+                Console.WriteLine("Klaida: " + ex.Message);
                 System.Console.ReadKey();
             }
             finally
@@ -131,10 +131,9 @@ namespace RegTest
             //Scansrv.Application\CLSID = символ из класса HKEY_CLASSES_ROOT
             //HKEY_LOCAL_MACHINE\SOFTWARE\Classes\CLSID\{Результат}\LocalServer32 = строка
 
-            string keyCLSID = string.Empty;
             // The CLSID is the default value of the ProgID's CLSID key; an empty one makes the
             // lookup return an empty path, so File.Exists reports false with no message.
-            keyCLSID = GetRegistryKeyValue(Registry.ClassesRoot, @"Scansrv.Application\CLSID", string.Empty);
+            string keyCLSID = GetRegistryKeyValue(Registry.ClassesRoot, @"Scansrv.Application\CLSID", string.Empty);
             if (keyCLSID != string.Empty)
             {
                 Console.WriteLine("Raktas rastas: " + keyCLSID);
@@ -243,7 +242,7 @@ namespace RegTest
             }
             catch (Exception ex)
             {
-                Console.WriteLine("Klaida: " + ex.Message.ToString());
+                Console.WriteLine("Klaida: " + ex.Message);
                 System.Console.ReadKey();
             }
             finally
